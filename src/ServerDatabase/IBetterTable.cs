@@ -1,0 +1,9 @@
+using ServerDatabase.Utils;
+
+namespace ServerDatabase
+{
+    public interface IBetterTable : ITable
+    {
+        Database DatabaseHandler { get; set; }
+    }
+}
