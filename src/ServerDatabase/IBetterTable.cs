@@ -5,5 +5,6 @@ namespace ServerDatabase
     public interface IBetterTable : ITable
     {
         Database DatabaseHandler { get; set; }
+        void EditForeignKeys();
     }
 }

@@ -104,6 +104,7 @@ namespace ServerDatabase
 
         };
         public IForeignKey[] ForeignKeys { get; init; } = Array.Empty<IForeignKey>();
+        public IForeignKey ForeignKey => ForeignKeys.FirstOrDefault();
         public Type Type { get; } = typeof(Ttype);
         public TableColumn( string Name, bool IsPrimaryKey = false)
         {

@@ -74,7 +74,7 @@ namespace ServerDatabase
             {
                 foreach (var item2 in item.Colums)
                 {
-                    VersionsTable.WithColumn(new TableColumn<TableVersions.blankrow, Int64>(item.Name + "_" + item2.Name, false) { DefaultValue = item2.ColumnVersion});
+                    VersionsTable.WithColumn(new TableColumn<TableVersions.blankrow, Int64>(item.Name + "_" + item2.Name, false) { DefaultValue = item2.ColumnVersion}, item.Name + "_" + item2.Name);
                 }
             }
             VersionsTable.UpdateTable();

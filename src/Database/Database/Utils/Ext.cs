@@ -12,7 +12,7 @@ namespace ServerDatabase
             var u = Nullable.GetUnderlyingType(t);
             return (u != null) && u.IsEnum;
         }
-        public static OutputType[] Cast<InputType, OutputType>(InputType inputArray)
+        public static OutputType[] Cast<InputType, OutputType>(this InputType inputArray)
         {
             var inputArray_in = (Array)(object)inputArray;
             var rangePartitioner = Partitioner.Create(0, inputArray_in.Length);

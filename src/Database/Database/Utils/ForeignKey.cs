@@ -16,11 +16,11 @@ public class ForeignKey : IForeignKey
     /// <summary>
     /// Defines the action on a update operation
     /// </summary>
-    public ConstraintAction OnUpdate { get; init; } = ConstraintAction.NoAction;
+    public ConstraintAction OnUpdate { get; init; } = ConstraintAction.NO_ACTION;
     /// <summary>
     /// Defines the action on a delete operation
     /// </summary>
-    public ConstraintAction OnDelete { get; init; } = ConstraintAction.NoAction;
+    public ConstraintAction OnDelete { get; init; } = ConstraintAction.NO_ACTION;
     /// <summary>
     /// Defines the table that the foreign collumn is located
     /// </summary>
