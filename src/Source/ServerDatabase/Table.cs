@@ -68,8 +68,8 @@ namespace ServerDatabase
             List<string> ExtraColumns_ = new List<string>();
             
             
-            NpgsqlConnection con = DatabaseHandler.CreateConnection();
-
+            using NpgsqlConnection con = DatabaseHandler.CreateConnection();
+            con.Open();
             DataTable columns = con.GetSchema("Columns", new[] {DatabaseHandler.DB, null, Name});
             
             foreach (DataRow row in columns.Rows)
@@ -426,6 +426,8 @@ namespace ServerDatabase
                         if (col.IsPrimaryKey)
                             pk.Add(col.Name);
 
+                        if (col.GetDefaultStr() != null)
+                            command += " DEFAULT " + col.GetDefaultStr();
                         command += " NOT NULL, ";
                     }
                     
