@@ -255,8 +255,8 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                     command = command.Remove(command.Length - 6, 6);
                 }
 
-                // adds the ending semicolon
-                command += ";";
+                // adds the order and the ending semicolon
+                command += this.Order is null ? ";" : $" ORDER BY {this.TableAsLetter}.{this.Order.Type} {(this.Order.Assending ? "ASC" : "DESC")};";
 
                 cmd.CommandText = command;
                 cmd.Prepare();
@@ -355,8 +355,8 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 {
                     command = command.Remove(command.Length - 6, 6);
                 }
-                // adds the ending semicolon
-                command += ";";
+                // adds the order and the ending semicolon
+                command += this.Order is null ? ";" : $" ORDER BY {this.TableAsLetter}.{this.Order.Type} {(this.Order.Assending ? "ASC" : "DESC")};";
 
                 cmd.CommandText = command;
                 cmd.Prepare();
@@ -455,8 +455,8 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 {
                     command = command.Remove(command.Length - 6, 6);
                 }
-                // adds the ending semicolon
-                command += ";";
+                // adds the order and the ending semicolon
+                command += this.Order is null ? ";" : $" ORDER BY {this.TableAsLetter}.{this.Order.Type} {(this.Order.Assending ? "ASC" : "DESC")};";
 
                 cmd.CommandText = command;
 
@@ -574,8 +574,8 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 {
                     command = command.Remove(command.Length - 6, 6);
                 }
-                // adds the ending semicolon
-                command += ";";
+                // adds the order and the ending semicolon
+                command += this.Order is null ? ";" : $" ORDER BY {this.TableAsLetter}.{this.Order.Type} {(this.Order.Assending ? "ASC" : "DESC")};";
 
                 cmd.CommandText = command;
 
@@ -699,22 +699,17 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 {
                     command = command.Remove(command.Length - 6, 6);
                 }
-                // adds the ending semicolon
-                command += ";";
+                // adds the order and the ending semicolon
+                command += this.Order is null ? ";" : $" ORDER BY {this.TableAsLetter}.{this.Order.Type} {(this.Order.Assending ? "ASC" : "DESC")};";
 
                 cmd.CommandText = command;
 
                 var reader = cmd.ExecuteReader(CommandBehavior.Default);
 
                 List<T> vals = new List<T>();
-                // protection for reading more rows than were found
-                for (ulong i = 0; i < reader.Rows; i++)
+                // returns false if no more rows
+                while (reader.Read())
                 {
-                    // returns false if no more rows
-                    if (!reader.Read())
-                    {
-                        break;
-                    }
                     vals.Add((T)reader.GetValue(0));
                 }
 
@@ -792,8 +787,8 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 {
                     command = command.Remove(command.Length - 6, 6);
                 }
-                // adds the ending semicolon
-                command += ";";
+                // adds the order and the ending semicolon
+                command += this.Order is null ? ";" : $" ORDER BY {this.TableAsLetter}.{this.Order.Type} {(this.Order.Assending ? "ASC" : "DESC")};";
 
                 cmd.CommandText = command;
 
