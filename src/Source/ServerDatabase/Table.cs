@@ -672,6 +672,10 @@ namespace ServerDatabase
                     if (!string.IsNullOrWhiteSpace(require) && SQL.EndsWith("WHERE"))
                         SQL += " " + require;
 
+                    if (SQL.EndsWith("WHERE"))
+                    {
+                        SQL = SQL.Remove(SQL.Length-6, 6);
+                    }
 
                     if (order != null)
                         SQL += " ORDER BY " + order.Type + " ";
