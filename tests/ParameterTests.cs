@@ -1,0 +1,42 @@
+namespace ServerDatabase.Tests;
+
+public class ParameterTests
+{
+    public enum Level { Low, Mid, High }
+    public class Entry { public int Id { get; set; } }
+
+    [Fact]
+    public void ArraysAndEnumArraysAreWrittenIntoArrayColumns()
+    {
+        var db = TestDatabase.Create("prm_entries");
+        var id = new TableColumn<Entry, int>("id", true);
+        var levels = new TableColumn<Entry, Level[]>("levels");
+        var numbers = new TableColumn<Entry, long[]>("numbers");
+        var untypedLevels = new TableColumn<Level[]>("untyped_levels");
+        var note = new TableColumn<string>("note") { DefaultValue = "none" };
+        var entries = new Table<Entry>("prm_entries", db).WithColumn(id, "Id").WithColumn(levels, "Levels").WithColumn(numbers, "Numbers")
+            .WithColumn(untypedLevels, "UntypedLevels").WithColumn(note, "Note");
+        db.Tables.Add(entries);
+        db.RegisterTables();
+
+        entries.Insert(id.CreateParameter(1), levels.CreateParameter([Level.High, Level.Low]), numbers.CreateParameter([5L, 6L]),
+            untypedLevels.CreateParameter([Level.Mid]));
+
+        Assert.Equal("{2,0} {5,6} {1} none", db.Read<string>("SELECT concat_ws(' ', levels, numbers, untyped_levels, note) FROM prm_entries;"));
+    }
+
+    [Fact]
+    public void JsonParametersAreWrittenAsJsonb()
+    {
+        var db = TestDatabase.Create("prm_docs");
+        db.ExecuteNonQuery("CREATE TABLE prm_docs (id integer, doc jsonb, untyped_doc jsonb);");
+        var id = new TableColumn<Entry, int>("id");
+        var doc = new TableColumn<Entry, string>("doc");
+        var untypedDoc = new TableColumn<string>("untyped_doc");
+        var docs = new Table<Entry>("prm_docs", db).WithColumn(id, "Id").WithColumn(doc, "Doc").WithColumn(untypedDoc, "UntypedDoc");
+
+        docs.Insert(id.CreateParameter(1), doc.CreateJsonParameter("{\"a\": 1}"), untypedDoc.CreateJsonParameter("{\"b\": [2]}"));
+
+        Assert.Equal("1 2", db.Read<string>("SELECT concat_ws(' ', doc->>'a', untyped_doc->'b'->>0) FROM prm_docs;"));
+    }
+}
