@@ -217,6 +217,10 @@ namespace ServerDatabase
                     {
                         command = command + " " + s;
                     }
+                    if (command.EndsWith("WHERE"))
+                    {
+                        command = command.Remove(command.Length - 6, 6);
+                    }
                     if (order != null)
                     {
                         command += " ORDER BY " + order.Type + " ";

@@ -492,6 +492,10 @@ namespace ServerDatabase
                     if (!string.IsNullOrWhiteSpace(require) && SQL.EndsWith("WHERE"))
                         SQL += " " + require;
 
+                    if (SQL.EndsWith("WHERE"))
+                    {
+                        SQL = SQL.Remove(SQL.Length-6, 6);
+                    }
 
                     if (order != null)
                         SQL += " ORDER BY " + order.Type + " ";
@@ -574,6 +578,10 @@ namespace ServerDatabase
                     if (!string.IsNullOrWhiteSpace(require) && SQL.EndsWith("WHERE"))
                         SQL += " " + require;
 
+                    if (SQL.EndsWith("WHERE"))
+                    {
+                        SQL = SQL.Remove(SQL.Length-6, 6);
+                    }
 
                     if (order != null)
                         SQL += " ORDER BY " + order.Type + " ";
@@ -764,6 +772,10 @@ namespace ServerDatabase
                     if (!string.IsNullOrWhiteSpace(require) && SQL.EndsWith("WHERE"))
                         SQL += " " + require;
 
+                    if (SQL.EndsWith("WHERE"))
+                    {
+                        SQL = SQL.Remove(SQL.Length-6, 6);
+                    }
 
                     if (order != null)
                         SQL += " ORDER BY " + order.Type + " ";
