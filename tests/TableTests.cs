@@ -43,6 +43,17 @@ public class TableTests
     }
 
     [Fact]
+    public void ReadsTheFirstRowAndValueOfAnOrderWithoutAFilter()
+    {
+        Assert.Equal((1, "Dune", 600, Genre.Novel), Values(books.ReadRow(pages.GetDecendingOrder())));
+        Assert.True(books.TryReadRow(pages.GetAssendingOrder(), out var row));
+        Assert.Equal("Odes", row.Title);
+        Assert.Equal("Odes", books.Read(title, title.GetDecendingOrder()));
+        Assert.True(books.TryRead(pages, title.GetAssendingOrder(), out var first));
+        Assert.Equal(600, first);
+    }
+
+    [Fact]
     public void ReadsRowsAndColumnsInOrderAndUpToTheLimit()
     {
         Assert.Equal(new[] { 3, 1 }, books.ReadRows(pages.GetAssendingOrder(), genre.CreateParameter(Genre.Novel)).Select(b => b.Id));
