@@ -30,6 +30,12 @@ public class DatabaseTests
     }
 
     [Fact]
+    public void ConnectionsAreEncryptedWhereTheServerOffersIt()
+    {
+        Assert.True(TestDatabase.Create().Read<bool>("SELECT ssl FROM pg_stat_ssl WHERE pid = pg_backend_pid();"));
+    }
+
+    [Fact]
     public void RegisterTablesCreatesTablesWithKeysDefaultsAndVersions()
     {
         var db = TestDatabase.Create("reg_pets", "reg_owners");

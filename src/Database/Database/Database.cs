@@ -16,7 +16,7 @@ namespace ServerDatabase
         internal string DB;
         internal string Uname;
         internal string PW;
-        internal string ConectionString => $"SSL Mode=Disable;Persist Security Info=True;Password={PW};Username={Uname};CommandTimeout={CMD};Database={DB};Host={IP}{CName}";
+        internal string ConectionString => $"SSL Mode=Prefer;Persist Security Info=True;Password={PW};Username={Uname};CommandTimeout={CMD};Database={DB};Host={IP}{CName}";
         /// <summary>
         /// List of all keapt tables
         /// </summary>
