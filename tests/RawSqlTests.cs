@@ -34,6 +34,27 @@ public class RawSqlTests
     }
 
     [Fact]
+    public void ReadsEveryRowWithoutAFilterAndDefaultsWhenNoRowMatches()
+    {
+        Assert.Equal(("bob", 10), db.Read<string, int>("SELECT name, points FROM raw_scores WHERE", points.GetAssendingOrder()));
+        Assert.Equal(("ann", 30, Level.High), db.Read<string, int, Level>("SELECT name, points, level FROM raw_scores WHERE", points.GetDecendingOrder()));
+        Assert.Equal(3, db.ReadColumns<string, int, Level>("SELECT name, points, level FROM raw_scores WHERE").Length);
+        Assert.Equal((null, 0), db.Read<string, int>("SELECT name, points FROM raw_scores WHERE", null, points.CreateParameter(99, ">")));
+        Assert.Equal((null, 0, Level.Low), db.Read<string, int, Level>("SELECT name, points, level FROM raw_scores WHERE", null, points.CreateParameter(99, ">")));
+    }
+
+    [Fact]
+    public void ReadsANullAsNull()
+    {
+        db.ExecuteNonQuery("INSERT INTO raw_scores VALUES (NULL, 40, NULL);");
+
+        Assert.Equal((null, (Level?)null), db.Read<string, Level?>("SELECT name, level FROM raw_scores WHERE", null, points.CreateParameter(40)));
+        Assert.Equal((null, 40, (Level?)null), db.Read<string, int, Level?>("SELECT name, points, level FROM raw_scores WHERE", null, points.CreateParameter(40)));
+        Assert.Equal(new (string, int, Level?)[] { (null, 40, null), ("ann", 30, Level.High) },
+            db.ReadColumns<string, int, Level?>("SELECT name, points, level FROM raw_scores WHERE", points.GetDecendingOrder(), points.CreateParameter(25, ">")));
+    }
+
+    [Fact]
     public void CreateTableMakesATableOfNotNullColumnsWithItsPrimaryKey()
     {
 #pragma warning disable CS0612

@@ -119,7 +119,7 @@ namespace ServerDatabase
                         s += item.Name + " " + item.GetDatabaseTypeStr();
                         if (item.IsPrimaryKey)
                         {
-                            k = "PRIMARY KEY ("+item.Name+")";
+                            k += (k == "" ? "PRIMARY KEY (" : ", ") + item.Name;
                         }
                         s += " NOT NULL, ";
                     }
@@ -129,7 +129,7 @@ namespace ServerDatabase
                     }
                     else
                     {
-                        s += k + ");";
+                        s += k + "));";
                     }
                     cmd.CommandText = s;
 
@@ -299,6 +299,10 @@ namespace ServerDatabase
                     {
                         command = command + " " + s;
                     }
+                    if (command.EndsWith("WHERE"))
+                    {
+                        command = command.Remove(command.Length - 6, 6);
+                    }
                     if (order != null)
                     {
                         command += " ORDER BY " + order.Type + " ";
@@ -314,12 +318,19 @@ namespace ServerDatabase
                     command += ";";
                     cmd.CommandText = command;
                     var resultat = cmd.ExecuteReader();
-                    resultat.Read();
+                    if (!resultat.Read())
+                    {
+                        return default;
+                    }
                     object[] output = new object[resultat.FieldCount];
                     for (int i = 0; i < resultat.FieldCount; i++)
                     {
                         var ColumName = resultat.GetName(i);
                         var value = resultat.GetValue(i);
+                        if (value is DBNull)
+                        {
+                            continue;
+                        }
                         if (i == 0)
                         {
                             if (typeof(T).IsEnum)
@@ -393,6 +404,10 @@ namespace ServerDatabase
                     {
                         command = command + " " + s;
                     }
+                    if (command.EndsWith("WHERE"))
+                    {
+                        command = command.Remove(command.Length - 6, 6);
+                    }
                     if (order != null)
                     {
                         command += " ORDER BY " + order.Type + " ";
@@ -408,12 +423,19 @@ namespace ServerDatabase
                     command += ";";
                     cmd.CommandText = command;
                     var resultat = cmd.ExecuteReader();
-                    resultat.Read();
+                    if (!resultat.Read())
+                    {
+                        return default;
+                    }
                     object[] output = new object[resultat.FieldCount];
                     for (int i = 0; i < resultat.FieldCount; i++)
                     {
                         var ColumName = resultat.GetName(i);
                         var value = resultat.GetValue(i);
+                        if (value is DBNull)
+                        {
+                            continue;
+                        }
                         if (i == 0)
                         {
                             if (typeof(T).IsEnum)
@@ -500,6 +522,10 @@ namespace ServerDatabase
                     {
                         command = command + " " + s;
                     }
+                    if (command.EndsWith("WHERE"))
+                    {
+                        command = command.Remove(command.Length - 6, 6);
+                    }
                     if (order != null)
                     {
                         command += " ORDER BY " + order.Type + " ";
@@ -522,6 +548,10 @@ namespace ServerDatabase
                         for (int i = 0; i < resultat.FieldCount; i++)
                         {
                             var value = resultat.GetValue(i);
+                            if (value is DBNull)
+                            {
+                                continue;
+                            }
                             if (i == 0)
                             {
                                 if (typeof(T).IsEnum)
