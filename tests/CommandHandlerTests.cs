@@ -34,6 +34,29 @@ public class CommandHandlerTests
     }
 
     [Fact]
+    public void ReadsDefaultsWhenNoRowMatches()
+    {
+        Assert.Equal((null, 0), people.CreateCommand().WithFilter(age, 99, ">").Read(name, age));
+        Assert.Equal((null, 0, Mood.Calm), people.CreateCommand().WithFilter(age, 99, ">").Read(name, age, mood));
+    }
+
+    [Fact]
+    public void ReadsANullAsNullAndAnEnumColumnAsTheEnum()
+    {
+        people.DatabaseHandler.ExecuteNonQuery("ALTER TABLE cmd_people ALTER COLUMN name DROP NOT NULL, ALTER COLUMN mood DROP NOT NULL;" +
+            "UPDATE cmd_people SET name = NULL, mood = NULL WHERE id = 2;");
+        var maybeMood = new TableColumn<Person, Mood?>("mood");
+
+        Assert.Equal((null, (Mood?)null), people.CreateCommand().WithFilter(id, 2).Read(name, maybeMood));
+        Assert.Equal((null, 25, (Mood?)null), people.CreateCommand().WithFilter(id, 2).Read(name, age, maybeMood));
+        Assert.Equal(new (string, int, Mood?)[] { ("Ann", 40, Mood.Calm), (null, 25, null), ("Cid", 35, Mood.Sad) },
+            people.CreateCommand().AscendBy(id).ReadColumns(name, age, maybeMood));
+        Assert.Equal(new Mood?[] { Mood.Calm, null, Mood.Sad }, people.CreateCommand().AscendBy(id).ReadColumn(maybeMood));
+        Assert.Equal(new[] { "Ann", null, "Cid" }, people.CreateCommand().AscendBy(id).ReadColumn(name));
+        Assert.Equal(new[] { Mood.Calm, Mood.Sad }, people.CreateCommand().WithFilter(id, 2, "<>").AscendBy(id).ReadColumn(mood));
+    }
+
+    [Fact]
     public void ReadsInTheOrderAsked()
     {
         Assert.Equal("Bob", people.CreateCommand().AscendBy(age).Read(name));

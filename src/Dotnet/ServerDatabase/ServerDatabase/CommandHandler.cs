@@ -464,12 +464,19 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
 
 
 
-                reader.Read();
+                if (!reader.Read())
+                {
+                    return default;
+                }
                 object[] vals = new object[reader.FieldCount];
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
                     var o = reader.GetName(i);
                     var v = reader.GetValue(i);
+                    if (v is DBNull)
+                    {
+                        continue;
+                    }
                     // converts read values to the right type
                     if (i == 0)
                     {
@@ -583,12 +590,19 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
 
 
 
-                reader.Read();
+                if (!reader.Read())
+                {
+                    return default;
+                }
                 object[] vals = new object[reader.FieldCount];
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
                     var o = reader.GetName(i);
                     var v = reader.GetValue(i);
+                    if (v is DBNull)
+                    {
+                        continue;
+                    }
                     // converts read values to the right type
                     if (i == 0)
                     {
@@ -710,7 +724,20 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 // returns false if no more rows
                 while (reader.Read())
                 {
-                    vals.Add((T)reader.GetValue(0));
+                    var v = reader.GetValue(0);
+                    // converts read values to the right type
+                    if (v is DBNull)
+                    {
+                        vals.Add(default);
+                    }
+                    else if (Ext.IsNullableEnum(typeof(T)))
+                    {
+                        vals.Add((T)Enum.Parse(Nullable.GetUnderlyingType(typeof(T))!, v.ToString()!));
+                    }
+                    else
+                    {
+                        vals.Add((T)v);
+                    }
                 }
 
                 return vals.ToArray();
@@ -803,6 +830,10 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
                         var v = reader.GetValue(i);
+                        if (v is DBNull)
+                        {
+                            continue;
+                        }
                         // converts read values to the right type
                         if (i == 0)
                         {
