@@ -83,6 +83,11 @@ public class DatabaseTests
 
         Assert.Equal("added integer NO 7, id integer NO 0, size bigint NO 0", Schema(later, "reg_items"));
         Assert.Equal((1, 5L, 7), later.Read<int, long, int>("SELECT id, size, added FROM reg_items;"));
+
+        var withKey = TestDatabase.Create();
+        withKey.Tables.Add(new Table<Item>("reg_items", withKey).WithColumn(new TableColumn<Item, int>("id", true), nameof(Item.Id))
+            .WithColumn(new TableColumn<Item, int>("code", true), "Code"));
+        Assert.Equal("DELETE THE TABLE 'reg_items' TO FIX TABLE GENERATION", Assert.Throws<Exception>(withKey.RegisterTables).Message);
     }
 
     [Fact]

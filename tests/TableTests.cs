@@ -63,6 +63,18 @@ public class TableTests
     }
 
     [Fact]
+    public void ReadsANullAsNullAndANullableEnumAsTheEnum()
+    {
+        books.DatabaseHandler.ExecuteNonQuery("ALTER TABLE tbl_books ALTER COLUMN title DROP NOT NULL; UPDATE tbl_books SET title = NULL WHERE id = 2;");
+        var maybeGenre = new TableColumn<Book, Genre?>("genre");
+
+        Assert.Equal(new[] { "Dune", null, "Emma" }, books.ReadColumn(title, id.GetAssendingOrder()));
+        Assert.Equal(new Genre?[] { Genre.Novel, Genre.Poetry, Genre.Novel }, books.ReadColumn(maybeGenre, id.GetAssendingOrder()));
+        Assert.True(books.TryRead(maybeGenre, out var genreOfOdes, id.CreateParameter(2)));
+        Assert.Equal(Genre.Poetry, genreOfOdes);
+    }
+
+    [Fact]
     public void DeleteRowRemovesOnlyTheMatchingRowsAndDeleteRowsEmptiesTheTable()
     {
         books.DeleteRow(genre.CreateParameter(Genre.Novel));

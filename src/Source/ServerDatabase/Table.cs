@@ -143,7 +143,7 @@ namespace ServerDatabase
 
                             DatabaseHandler.ExecuteNonQuery(SQL);
                         }
-                        catch (Exception)
+                        catch (Exception) when (!item.IsPrimaryKey)
                         {
                             Console.WriteLine("Posible fail to set default for public.{0}.{1}", Name, item.Name);
                         }
@@ -199,6 +199,7 @@ namespace ServerDatabase
         public Table<TRow> DropColumn<TType>(TableColumn<TRow, TType> Column)
         {
             Colums_.Remove(Column);
+            colnamesraw.Remove(Column.Name);
             return this;
         }
 
@@ -529,9 +530,9 @@ namespace ServerDatabase
                         return false;
                     }
 
-                    if (typeof(T).IsEnum)
+                    if (typeof(T).IsEnum || typeof(T).IsNullableEnum())
                     {
-                        result = (T)Enum.Parse(typeof(T), dbresult.ToString());
+                        result = (T)Enum.Parse(Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), dbresult.ToString());
                         return true;
                     }
 
@@ -924,7 +925,13 @@ namespace ServerDatabase
                     {
                         if (!reader.Read()) break;
                         
-                        rowss.Add((TColumn)reader.GetValue(0));
+                        object colData = reader.GetValue(0);
+                        if (colData is DBNull)
+                            rowss.Add(default);
+                        else if (typeof(TColumn).IsNullableEnum())
+                            rowss.Add((TColumn)Enum.Parse(Nullable.GetUnderlyingType(typeof(TColumn)), colData.ToString()));
+                        else
+                            rowss.Add((TColumn)colData);
                     }
                     
                     return rowss.ToArray();
