@@ -1,3 +1,4 @@
+using System.Globalization;
 using ServerDatabase.Utils.Enums;
 
 namespace ServerDatabase.Tests;
@@ -88,6 +89,35 @@ public class DatabaseTests
         withKey.Tables.Add(new Table<Item>("reg_items", withKey).WithColumn(new TableColumn<Item, int>("id", true), nameof(Item.Id))
             .WithColumn(new TableColumn<Item, int>("code", true), "Code"));
         Assert.Equal("DELETE THE TABLE 'reg_items' TO FIX TABLE GENERATION", Assert.Throws<Exception>(withKey.RegisterTables).Message);
+    }
+
+    [Fact]
+    public void DefaultsAreWrittenAsSqlLiteralsWhateverTheCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var db = TestDatabase.Create("reg_defaults");
+            var code = Guid.Parse("0f8fad5b-d9cb-469f-a165-70867728950e");
+            db.Tables.Add(new Table<Item>("reg_defaults", db).WithColumn(new TableColumn<Item, int>("id", true), nameof(Item.Id))
+                .WithColumn(new TableColumn<Item, Guid>("code") { DefaultValue = code }, "Code")
+                .WithColumn(new TableColumn<Item, char>("mark") { DefaultValue = 'x' }, "Mark")
+                .WithColumn(new TableColumn<Item, double>("ratio") { DefaultValue = 1.5 }, "Ratio")
+                .WithColumn(new TableColumn<Item, Animal?>("kind") { DefaultValue = Animal.Bird }, "Kind")
+                .WithColumn(new TableColumn<Guid>("untyped_code") { DefaultValue = code }, "UntypedCode")
+                .WithColumn(new TableColumn<double>("untyped_ratio") { DefaultValue = 2.5 }, "UntypedRatio")
+                .WithColumn(new TableColumn<Animal?>("untyped_kind") { DefaultValue = Animal.Cat }, "UntypedKind"));
+            db.RegisterTables();
+            db.ExecuteNonQuery("INSERT INTO reg_defaults (id) VALUES (1);");
+
+            Assert.Equal($"{code} x 1.5 2 {code} 2.5 1",
+                db.Read<string>("SELECT concat_ws(' ', code, mark, ratio, kind, untyped_code, untyped_ratio, untyped_kind) FROM reg_defaults;"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

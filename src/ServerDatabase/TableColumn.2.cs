@@ -2,6 +2,7 @@ using ServerDatabase.Utils;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Linq;
 
 namespace ServerDatabase
@@ -137,7 +138,7 @@ namespace ServerDatabase
                 return "CURRENT_DATE"; 
             }
             if (this.Type.FullName == typeof(string).FullName)
-                return $"'{this.DefaultValue.ToString()}'::text";
+                return $"'{this.DefaultValue.ToString().Replace("'", "''")}'::text";
             if (this.Type.IsArray)
             {
                 var type = this.Type.GetElementType();
@@ -160,12 +161,14 @@ namespace ServerDatabase
                 else
                     return null;
             }
-            else if (this.Type.IsEnum)
+            else if (this.Type.IsEnum || Ext.IsNullableEnum(this.Type))
             {
-                return $"{Convert.ChangeType(this.DefaultValue, this.Type.GetEnumUnderlyingType())}";
+                return $"{Convert.ChangeType(this.DefaultValue, this.GetDatabaseType())}";
             }
+            else if (this.DefaultValue is Guid || this.DefaultValue is char || this.DefaultValue is DateTimeOffset)
+                return $"'{Convert.ToString(this.DefaultValue, CultureInfo.InvariantCulture).Replace("'", "''")}'";
             else
-                return $"{this.DefaultValue.ToString()}";
+                return Convert.ToString(this.DefaultValue, CultureInfo.InvariantCulture);
 
         }
         public Type GetDatabaseType()
@@ -224,15 +227,15 @@ namespace ServerDatabase
             else if (type.IsArray)
             {
                 type = type.GetElementType();
-                if (type.IsEnum) {
-                    type = type.GetEnumUnderlyingType();
+                if (type.IsEnum || Ext.IsNullableEnum(type)) {
+                    type = (Nullable.GetUnderlyingType(type) ?? type).GetEnumUnderlyingType();
                     mapping = typemap[type.MakeArrayType()];
                     var EnumArray = Ext.Cast<Ttype, Enum>(Value);
                     switch (type.FullName)
                     {
                         case "System.Int64": return new Parameter()
                         {
-                            PGParameter = new Npgsql.NpgsqlParameter(this.Name, Array.ConvertAll(EnumArray, value => Convert.ToInt64(value)))
+                            PGParameter = new Npgsql.NpgsqlParameter(this.Name, Array.ConvertAll(EnumArray, value => value == null ? null : (long?)Convert.ToInt64(value)))
                             {
                                 DbType = mapping.Item1,
                                 NpgsqlDbType = mapping.Item2
@@ -241,7 +244,7 @@ namespace ServerDatabase
                         };
                         case "System.Int32": return new Parameter()
                         {
-                            PGParameter = new Npgsql.NpgsqlParameter(Name, Array.ConvertAll(EnumArray, value => Convert.ToInt32(value)))
+                            PGParameter = new Npgsql.NpgsqlParameter(Name, Array.ConvertAll(EnumArray, value => value == null ? null : (int?)Convert.ToInt32(value)))
                             {
                                 DbType = mapping.Item1,
                                 NpgsqlDbType = mapping.Item2
@@ -250,7 +253,7 @@ namespace ServerDatabase
                         };
                         case "System.Int16": return new Parameter()
                         {
-                            PGParameter = new Npgsql.NpgsqlParameter(Name, Array.ConvertAll(EnumArray, value => Convert.ToInt16(value)))
+                            PGParameter = new Npgsql.NpgsqlParameter(Name, Array.ConvertAll(EnumArray, value => value == null ? null : (short?)Convert.ToInt16(value)))
                             {
                                 DbType = mapping.Item1,
                                 NpgsqlDbType = mapping.Item2
@@ -260,17 +263,18 @@ namespace ServerDatabase
                     }
                 }
                 type = type.MakeArrayType();
-                mapping = typemap[type];
+                typemap.TryGetValue(type, out mapping);
 
 
             }
-            mapping = typemap[type];
+            typemap.TryGetValue(type, out mapping);
 
 
             if (mapping == null)
                 return new Parameter()
                 {
                     PGParameter = new Npgsql.NpgsqlParameter(Name, Value),
+                    Sign = sign
                 };
 
             return new Parameter()

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 namespace ServerDatabase
 {
     public class TableColumn<TRow, Ttype>(string Name, bool IsPrimaryKey = false) : ITableColumn where TRow : class, new()
@@ -169,11 +170,15 @@ namespace ServerDatabase
                 }
                 return null;
             }
-            if (Type.IsEnum)
+            if (Type.IsEnum || Type.IsNullableEnum())
             {
-                return $"{Convert.ChangeType(DefaultValue, Type.GetEnumUnderlyingType())}";
+                return $"{Convert.ChangeType(DefaultValue, GetDatabaseType())}";
             }
-            return $"{DefaultValue}";
+            if (DefaultValue is Guid || DefaultValue is char || DefaultValue is DateTimeOffset)
+            {
+                return "'" + Convert.ToString(DefaultValue, CultureInfo.InvariantCulture).Replace("'", "''") + "'";
+            }
+            return Convert.ToString(DefaultValue, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -234,9 +239,9 @@ namespace ServerDatabase
             else if (current.IsArray)
             {
                 current = current.GetElementType();
-                if (current.IsEnum)
+                if (current.IsEnum || current.IsNullableEnum())
                 {
-                    current = current.GetEnumUnderlyingType();
+                    current = (Nullable.GetUnderlyingType(current) ?? current).GetEnumUnderlyingType();
                     Tuple<DbType, NpgsqlDbType>c = typemap[current.MakeArrayType()];
                     Enum[] en = Value.Cast<Ttype, Enum>();
                     switch (current.FullName)
@@ -244,7 +249,7 @@ namespace ServerDatabase
                         case "System.Int64":
                             return new Parameter
                             {
-                                PGParameter = new NpgsqlParameter(Name, Array.ConvertAll(en, value => Convert.ToInt64(value)))
+                                PGParameter = new NpgsqlParameter(Name, Array.ConvertAll(en, value => value == null ? null : (long?)Convert.ToInt64(value)))
                                 {
                                     DbType = c.Item1,
                                     NpgsqlDbType = c.Item2
@@ -254,7 +259,7 @@ namespace ServerDatabase
                         case "System.Int32":
                             return new Parameter
                             {
-                                PGParameter = new NpgsqlParameter(Name, Array.ConvertAll(en, value => Convert.ToInt32(value)))
+                                PGParameter = new NpgsqlParameter(Name, Array.ConvertAll(en, value => value == null ? null : (int?)Convert.ToInt32(value)))
                                 {
                                     DbType = c.Item1,
                                     NpgsqlDbType = c.Item2
@@ -264,7 +269,7 @@ namespace ServerDatabase
                         case "System.Int16":
                             return new Parameter
                             {
-                                PGParameter = new NpgsqlParameter(Name, Array.ConvertAll(en, value => Convert.ToInt16(value)))
+                                PGParameter = new NpgsqlParameter(Name, Array.ConvertAll(en, value => value == null ? null : (short?)Convert.ToInt16(value)))
                                 {
                                     DbType = c.Item1,
                                     NpgsqlDbType = c.Item2
@@ -275,12 +280,13 @@ namespace ServerDatabase
                 }
                 current = current.MakeArrayType();
             }
-            Tuple<DbType, NpgsqlDbType> tuple = typemap[current];
+            typemap.TryGetValue(current, out Tuple<DbType, NpgsqlDbType> tuple);
             if (tuple == null)
             {
                 return new Parameter
                 {
-                    PGParameter = new NpgsqlParameter(Name, Value)
+                    PGParameter = new NpgsqlParameter(Name, Value),
+                    Sign = sign
                 };
             }
             return new Parameter

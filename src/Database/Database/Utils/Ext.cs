@@ -15,6 +15,10 @@ namespace ServerDatabase
         public static OutputType[] Cast<InputType, OutputType>(this InputType inputArray)
         {
             var inputArray_in = (Array)(object)inputArray;
+            if (inputArray_in.Length == 0)
+            {
+                return Array.Empty<OutputType>();
+            }
             var rangePartitioner = Partitioner.Create(0, inputArray_in.Length);
 
             var aResult = new OutputType[inputArray_in.Length]; // actual thread results will be written here
