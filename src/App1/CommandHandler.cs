@@ -74,11 +74,14 @@ namespace ServerDatabase
                     values = values.Remove(values.Length - 2, 2);
                     string filter = "";
                     foreach (var p in Parameters) {
-                        filter += $"{p.PGParameter.ParameterName} {p.Sign} @{p.PGParameter.ParameterName} AND ";
-                        cmd.Parameters.Add(p.PGParameter);
+                        var f = p.PGParameter.Clone();
+                        f.ParameterName = "f" + cmd.Parameters.Count;
+                        filter += $"{p.PGParameter.ParameterName} {p.Sign} @{f.ParameterName} AND ";
+                        cmd.Parameters.Add(f);
                     }
-                    filter = filter.Remove(filter.Length - 5, 5);
-                    cmd.CommandText = $"UPDATE {_betterTable.Name} SET {values} WHERE {filter};";
+                    if (filter != "")
+                        filter = " WHERE " + filter.Remove(filter.Length - 5, 5);
+                    cmd.CommandText = $"UPDATE {_betterTable.Name} SET {values}{filter};";
                     cmd.Prepare();
                     cmd.ExecuteNonQuery();
 
