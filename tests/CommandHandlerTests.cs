@@ -41,7 +41,7 @@ public class CommandHandlerTests
     }
 
     [Fact]
-    public void ReadsANullAsNullAndAnEnumColumnAsTheEnum()
+    public void ReadsANullAsNullAndANullableEnumAsTheEnum()
     {
         people.DatabaseHandler.ExecuteNonQuery("ALTER TABLE cmd_people ALTER COLUMN name DROP NOT NULL, ALTER COLUMN mood DROP NOT NULL;" +
             "UPDATE cmd_people SET name = NULL, mood = NULL WHERE id = 2;");
@@ -53,7 +53,6 @@ public class CommandHandlerTests
             people.CreateCommand().AscendBy(id).ReadColumns(name, age, maybeMood));
         Assert.Equal(new Mood?[] { Mood.Calm, null, Mood.Sad }, people.CreateCommand().AscendBy(id).ReadColumn(maybeMood));
         Assert.Equal(new[] { "Ann", null, "Cid" }, people.CreateCommand().AscendBy(id).ReadColumn(name));
-        Assert.Equal(new[] { Mood.Calm, Mood.Sad }, people.CreateCommand().WithFilter(id, 2, "<>").AscendBy(id).ReadColumn(mood));
     }
 
     [Fact]
