@@ -139,30 +139,30 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
     /// <summary>
     /// Used for cross table selection.
     /// </summary>
-    /// <typeparam name="TCol">The class of the other table</typeparam>
+    /// <typeparam name="TOther">The class of the other table</typeparam>
     /// <typeparam name="T">the type of the columns to check against each other</typeparam>
     /// <param name="column1"></param>
     /// <param name="Table"></param>
     /// <param name="column2"></param>
     /// <returns></returns>
-    public CommandHandler<TCol> WithCrossTableCheck<TCol, T>(TableColumn<TClass, T> column1, Table<TCol> Table, TableColumn<TCol, T> column2) where TCol : class, new()
+    public CommandHandler<TOther> WithCrossTableCheck<TOther, T>(TableColumn<TClass, T> column1, Table<TOther> Table, TableColumn<TOther, T> column2) where TOther : class, new()
     {
-        return this.WithCrossTableCheck<TCol, T>(column1, "=", Table, column2);
+        return this.WithCrossTableCheck<TOther, T>(column1, "=", Table, column2);
     }
     /// <summary>
     /// Used for cross table selection.
     /// </summary>
-    /// <typeparam name="TCol">The class of the other table</typeparam>
+    /// <typeparam name="TOther">The class of the other table</typeparam>
     /// <typeparam name="T">the type of the columns to check against each other</typeparam>
     /// <param name="column1"></param>
     /// <param name="sign"></param>
     /// <param name="Table"></param>
     /// <param name="column2"></param>
     /// <returns></returns>
-    public CommandHandler<TCol> WithCrossTableCheck<TCol,T>(TableColumn<TClass, T> column1, string sign, Table<TCol> Table, TableColumn<TCol, T> column2) where TCol : class, new()
+    public CommandHandler<TOther> WithCrossTableCheck<TOther,T>(TableColumn<TClass, T> column1, string sign, Table<TOther> Table, TableColumn<TOther, T> column2) where TOther : class, new()
     {
         ctc = $"{this.table_as}.{column1.Name} {sign} {(char)(this.table_as + 1)}.{column2.Name}";
-        CommandHandler<TCol> childCommandHandler = new CommandHandler<TCol>(Table, (char)(this.table_as + 1), this);
+        CommandHandler<TOther> childCommandHandler = new CommandHandler<TOther>(Table, (char)(this.table_as + 1), this);
         _Child = childCommandHandler;
         childCommandHandler.colnamesraw = Table.colnamesraw;
         return childCommandHandler;
@@ -222,33 +222,33 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
             {
                 cmd.Connection = connection;
 
-                char tablet = 'A';
-                string filer = "";
+                char parameterLetter = 'A';
+                string filter = "";
                 while (parent is not null)
                 {
                     foreach (var betterParamter in parent.Parameters)
                     {
-                        filer += $"{parent.TableAsLetter}.{betterParamter.Column} {betterParamter.Sign} @{tablet} AND ";
-                        cmd.Parameters.Add(betterParamter.CreateParameter(tablet.ToString()));
-                        tablet++;
+                        filter += $"{parent.TableAsLetter}.{betterParamter.Column} {betterParamter.Sign} @{parameterLetter} AND ";
+                        cmd.Parameters.Add(betterParamter.CreateParameter(parameterLetter.ToString()));
+                        parameterLetter++;
                     }
 
 
                     if (parent.CTC is not null)
                     {
-                        filer += $"{parent.CTC} AND ";
+                        filter += $"{parent.CTC} AND ";
                     }
                     parent = parent.Child;
                 }
 
-                if (!string.IsNullOrWhiteSpace(filer))
+                if (!string.IsNullOrWhiteSpace(filter))
                 {
-                    filer = filer.Remove(filer.Length - 5, 5);
+                    filter = filter.Remove(filter.Length - 5, 5);
                 }
 
-                if ((!string.IsNullOrWhiteSpace(filer)) && (command.EndsWith("WHERE")))
+                if ((!string.IsNullOrWhiteSpace(filter)) && (command.EndsWith("WHERE")))
                 {
-                    command += $" {filer}";
+                    command += $" {filter}";
                 }
                 else if (command.EndsWith(" WHERE"))
                 {
@@ -323,33 +323,33 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 // find connection
                 cmd.Connection = connection;
 
-                char tablet = 'A';
-                string filer = "";
+                char parameterLetter = 'A';
+                string filter = "";
                 // sets filter things working
                 while (parent is not null)
                 {
                     foreach (var betterParamter in parent.Parameters)
                     {
-                        filer += $"{parent.TableAsLetter}.{betterParamter.Column} {betterParamter.Sign} @{tablet} AND ";
-                        cmd.Parameters.Add(betterParamter.CreateParameter(tablet.ToString()));
-                        tablet++;
+                        filter += $"{parent.TableAsLetter}.{betterParamter.Column} {betterParamter.Sign} @{parameterLetter} AND ";
+                        cmd.Parameters.Add(betterParamter.CreateParameter(parameterLetter.ToString()));
+                        parameterLetter++;
                     }
 
 
                     if (parent.CTC is not null)
                     {
-                        filer += $"{parent.CTC} AND ";
+                        filter += $"{parent.CTC} AND ";
                     }
                     parent = parent.Child;
                 }
-                if (!string.IsNullOrWhiteSpace(filer))
+                if (!string.IsNullOrWhiteSpace(filter))
                 {
-                    filer = filer.Remove(filer.Length - 5, 5);
+                    filter = filter.Remove(filter.Length - 5, 5);
                 }
 
-                if ((!string.IsNullOrWhiteSpace(filer)) && (command.EndsWith("WHERE")))
+                if ((!string.IsNullOrWhiteSpace(filter)) && (command.EndsWith("WHERE")))
                 {
-                    command += $" {filer}";
+                    command += $" {filter}";
                 }
                 else if (command.EndsWith(" WHERE"))
                 {
@@ -361,29 +361,25 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 cmd.CommandText = command;
                 cmd.Prepare();
 
-                var reader = cmd.ExecuteScalar();
+                var result = cmd.ExecuteScalar();
 
                 connection.Close();
                 // converts read values to the right type
-                if (reader is DBNull || reader is null)
+                if (result is DBNull || result is null)
                 {
-                    T? val = default;
-                    return val;
+                    return default;
                 }
                 if (typeof(T).IsEnum)
                 {
-                    T? val = (T?)Enum.Parse(typeof(T), reader.ToString()!);
-                    return val;
+                    return (T?)Enum.Parse(typeof(T), result.ToString()!);
                 }
                 if (Ext.IsNullableEnum(typeof(T)))
                 {
-                    T? val = (T?)Enum.Parse(Nullable.GetUnderlyingType(typeof(T))!, reader.ToString()!);
-                    return val;
+                    return (T?)Enum.Parse(Nullable.GetUnderlyingType(typeof(T))!, result.ToString()!);
                 }
                 else
                 {
-                    T? val = (T?)(reader);
-                    return val;
+                    return (T?)result;
                 }
             }
         }
@@ -422,34 +418,34 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 // find connection
                 cmd.Connection = connection;
 
-                char tablet = 'A';
-                string filer = "";
+                char parameterLetter = 'A';
+                string filter = "";
                 // sets filter things working
                 while (parent is not null)
                 {
                     foreach (var betterParamter in parent.Parameters)
                     {
-                        filer += $"{parent.TableAsLetter}.{betterParamter.Column} {betterParamter.Sign} @{tablet} AND ";
-                        cmd.Parameters.Add(betterParamter.CreateParameter(tablet.ToString()));
-                        tablet++;
+                        filter += $"{parent.TableAsLetter}.{betterParamter.Column} {betterParamter.Sign} @{parameterLetter} AND ";
+                        cmd.Parameters.Add(betterParamter.CreateParameter(parameterLetter.ToString()));
+                        parameterLetter++;
                     }
 
 
                     if (parent.CTC is not null)
                     {
-                        filer += $"{parent.CTC} AND ";
+                        filter += $"{parent.CTC} AND ";
                     }
                     parent = parent.Child;
                 }
 
-                if (!string.IsNullOrWhiteSpace(filer))
+                if (!string.IsNullOrWhiteSpace(filter))
                 {
-                    filer = filer.Remove(filer.Length - 5, 5);
+                    filter = filter.Remove(filter.Length - 5, 5);
                 }
 
-                if ((!string.IsNullOrWhiteSpace(filer)) && (command.EndsWith("WHERE")))
+                if ((!string.IsNullOrWhiteSpace(filter)) && (command.EndsWith("WHERE")))
                 {
-                    command += $" {filer}";
+                    command += $" {filter}";
                 }
                 else if (command.EndsWith(" WHERE"))
                 {
@@ -471,7 +467,6 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 object[] vals = new object[reader.FieldCount];
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    var o = reader.GetName(i);
                     var v = reader.GetValue(i);
                     if (v is DBNull)
                     {
@@ -548,34 +543,34 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 // find connection
                 cmd.Connection = connection;
 
-                char tablet = 'A';
-                string filer = "";
+                char parameterLetter = 'A';
+                string filter = "";
                 // sets filter things working
                 while (parent is not null)
                 {
                     foreach (var betterParamter in parent.Parameters)
                     {
-                        filer += $"{parent.TableAsLetter}.{betterParamter.Column} {betterParamter.Sign} @{tablet} AND ";
-                        cmd.Parameters.Add(betterParamter.CreateParameter(tablet.ToString()));
-                        tablet++;
+                        filter += $"{parent.TableAsLetter}.{betterParamter.Column} {betterParamter.Sign} @{parameterLetter} AND ";
+                        cmd.Parameters.Add(betterParamter.CreateParameter(parameterLetter.ToString()));
+                        parameterLetter++;
                     }
 
 
                     if (parent.CTC is not null)
                     {
-                        filer += $"{parent.CTC} AND ";
+                        filter += $"{parent.CTC} AND ";
                     }
                     parent = parent.Child;
                 }
 
-                if (!string.IsNullOrWhiteSpace(filer))
+                if (!string.IsNullOrWhiteSpace(filter))
                 {
-                    filer = filer.Remove(filer.Length - 5, 5);
+                    filter = filter.Remove(filter.Length - 5, 5);
                 }
 
-                if ((!string.IsNullOrWhiteSpace(filer)) && (command.EndsWith("WHERE")))
+                if ((!string.IsNullOrWhiteSpace(filter)) && (command.EndsWith("WHERE")))
                 {
-                    command += $" {filer}";
+                    command += $" {filter}";
                 }
                 else if (command.EndsWith(" WHERE"))
                 {
@@ -597,7 +592,6 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 object[] vals = new object[reader.FieldCount];
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    var o = reader.GetName(i);
                     var v = reader.GetValue(i);
                     if (v is DBNull)
                     {
@@ -681,33 +675,33 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 // find connection
                 cmd.Connection = connection;
 
-                char tablet = 'A';
-                string filer = "";
+                char parameterLetter = 'A';
+                string filter = "";
                 // sets filter things working
                 while (parent is not null)
                 {
                     foreach (var betterParamter in parent.Parameters)
                     {
-                        filer += $"{parent.TableAsLetter}.{betterParamter.Column} {betterParamter.Sign} @{tablet} AND ";
-                        cmd.Parameters.Add(betterParamter.CreateParameter(tablet.ToString()));
-                        tablet++;
+                        filter += $"{parent.TableAsLetter}.{betterParamter.Column} {betterParamter.Sign} @{parameterLetter} AND ";
+                        cmd.Parameters.Add(betterParamter.CreateParameter(parameterLetter.ToString()));
+                        parameterLetter++;
                     }
 
 
                     if (parent.CTC is not null)
                     {
-                        filer += $"{parent.CTC} AND ";
+                        filter += $"{parent.CTC} AND ";
                     }
                     parent = parent.Child;
                 }
-                if (!string.IsNullOrWhiteSpace(filer))
+                if (!string.IsNullOrWhiteSpace(filter))
                 {
-                    filer = filer.Remove(filer.Length - 5, 5);
+                    filter = filter.Remove(filter.Length - 5, 5);
                 }
 
-                if ((!string.IsNullOrWhiteSpace(filer)) && (command.EndsWith("WHERE")))
+                if ((!string.IsNullOrWhiteSpace(filter)) && (command.EndsWith("WHERE")))
                 {
-                    command += $" {filer}";
+                    command += $" {filter}";
                 }
                 else if (command.EndsWith(" WHERE"))
                 {
@@ -781,34 +775,34 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 // find connection
                 cmd.Connection = connection;
 
-                char tablet = 'A';
-                string filer = "";
+                char parameterLetter = 'A';
+                string filter = "";
                 // sets filter things working
                 while (parent is not null)
                 {
                     foreach (var betterParamter in parent.Parameters)
                     {
-                        filer += $"{parent.TableAsLetter}.{betterParamter.Column} {betterParamter.Sign} @{tablet} AND ";
-                        cmd.Parameters.Add(betterParamter.CreateParameter(tablet.ToString()));
-                        tablet++;
+                        filter += $"{parent.TableAsLetter}.{betterParamter.Column} {betterParamter.Sign} @{parameterLetter} AND ";
+                        cmd.Parameters.Add(betterParamter.CreateParameter(parameterLetter.ToString()));
+                        parameterLetter++;
                     }
 
 
                     if (parent.CTC is not null)
                     {
-                        filer += $"{parent.CTC} AND ";
+                        filter += $"{parent.CTC} AND ";
                     }
                     parent = parent.Child;
                 }
 
-                if (!string.IsNullOrWhiteSpace(filer))
+                if (!string.IsNullOrWhiteSpace(filter))
                 {
-                    filer = filer.Remove(filer.Length - 5, 5);
+                    filter = filter.Remove(filter.Length - 5, 5);
                 }
 
-                if ((!string.IsNullOrWhiteSpace(filer)) && (command.EndsWith("WHERE")))
+                if ((!string.IsNullOrWhiteSpace(filter)) && (command.EndsWith("WHERE")))
                 {
-                    command += $" {filer}";
+                    command += $" {filter}";
                 }
                 else if (command.EndsWith(" WHERE"))
                 {
@@ -903,13 +897,13 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
 
                 string v = "";
                 
-                char tablet = 'A';
+                char parameterLetter = 'A';
                 foreach (var betterParams in this.Values)
                 {
-                    v += $"{betterParams.Column} = @{tablet}, ";
+                    v += $"{betterParams.Column} = @{parameterLetter}, ";
                     
-                    cmd.Parameters.Add(betterParams.CreateParameter(tablet.ToString()));
-                    tablet++;
+                    cmd.Parameters.Add(betterParams.CreateParameter(parameterLetter.ToString()));
+                    parameterLetter++;
                 }
                 command += v.Remove(v.Length-2, 2) + " ";
 
@@ -933,9 +927,9 @@ public class CommandHandler<TClass> : ICommandHandler where TClass : class, new(
                 {
                     foreach (var betterParamter in parent.Parameters)
                     {
-                        v += $"{parent.TableAsLetter}.{betterParamter.Column} {betterParamter.Sign} @{tablet} AND ";
-                        cmd.Parameters.Add(betterParamter.CreateParameter(tablet.ToString()));
-                        tablet++;
+                        v += $"{parent.TableAsLetter}.{betterParamter.Column} {betterParamter.Sign} @{parameterLetter} AND ";
+                        cmd.Parameters.Add(betterParamter.CreateParameter(parameterLetter.ToString()));
+                        parameterLetter++;
                     }
 
 
