@@ -325,7 +325,6 @@ namespace ServerDatabase
                     object[] output = new object[resultat.FieldCount];
                     for (int i = 0; i < resultat.FieldCount; i++)
                     {
-                        var ColumName = resultat.GetName(i);
                         var value = resultat.GetValue(i);
                         if (value is DBNull)
                         {
@@ -430,7 +429,6 @@ namespace ServerDatabase
                     object[] output = new object[resultat.FieldCount];
                     for (int i = 0; i < resultat.FieldCount; i++)
                     {
-                        var ColumName = resultat.GetName(i);
                         var value = resultat.GetValue(i);
                         if (value is DBNull)
                         {

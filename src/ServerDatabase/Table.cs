@@ -1078,7 +1078,7 @@ namespace ServerDatabase
             if (Parameters == null)
                 throw new ArgumentNullException(nameof(Parameters));
 
-            return (T?)DatabaseHandler.Read<T>($"SELECT {column.Name} FROM {Name} WHERE", null, Parameters);
+            return DatabaseHandler.Read<T>($"SELECT {column.Name} FROM {Name} WHERE", null, Parameters);
         }
         
         public T? Read<T>(TableColumn<TRow, T> column, Order order, params Parameter[] Parameters)
