@@ -151,20 +151,20 @@ namespace ServerDatabase
             }
             if (Type.IsArray)
             {
-                Type ert = Type.GetElementType();
-                if (ert.IsEnum)
+                Type elementType = Type.GetElementType();
+                if (elementType.IsEnum)
                 {
-                    ert = ert.GetEnumUnderlyingType();
+                    elementType = elementType.GetEnumUnderlyingType();
                 }
-                if (ert.Name == typeof(long).Name)
+                if (elementType.Name == typeof(long).Name)
                 {
                     return "'{" + string.Join(", ", DefaultValue as long[]) + "}'::bigint[]";
                 }
-                else if (ert.Name == typeof(int).Name)
+                else if (elementType.Name == typeof(int).Name)
                 {
                     return "'{" + string.Join(", ", DefaultValue as int[]) + "}'::integer[]";
                 }
-                else if (ert.Name == typeof(short).Name)
+                else if (elementType.Name == typeof(short).Name)
                 {
                     return "'{" + string.Join(", ", DefaultValue as short[]) + "}'::smallint[]";
                 }
@@ -197,14 +197,14 @@ namespace ServerDatabase
             }
             if (currenttype.IsArray)
             {
-                Type ert = currenttype.GetElementType();
-                if (ert.IsEnum)
+                Type elementType = currenttype.GetElementType();
+                if (elementType.IsEnum)
                 {
-                    return ert.GetEnumUnderlyingType().MakeArrayType();
+                    return elementType.GetEnumUnderlyingType().MakeArrayType();
                 }
-                else if (ert.IsNullableEnum())
+                else if (elementType.IsNullableEnum())
                 {
-                    return Nullable.GetUnderlyingType(ert).GetEnumUnderlyingType().MakeArrayType();
+                    return Nullable.GetUnderlyingType(elementType).GetEnumUnderlyingType().MakeArrayType();
                 }
             }
             return currenttype;
@@ -225,13 +225,13 @@ namespace ServerDatabase
             if (current.IsEnum)
             {
                 current = current.GetEnumUnderlyingType();
-                Tuple<DbType, NpgsqlDbType>b = typemap[current];
+                Tuple<DbType, NpgsqlDbType> mapping = typemap[current];
                 return new Parameter
                 {
                     PGParameter = new NpgsqlParameter(Name, Convert.ChangeType(Value, current))
                     {
-                        DbType = b.Item1,
-                        NpgsqlDbType = b.Item2
+                        DbType = mapping.Item1,
+                        NpgsqlDbType = mapping.Item2
                     },
                     Sign = sign
                 };
@@ -242,37 +242,37 @@ namespace ServerDatabase
                 if (current.IsEnum || current.IsNullableEnum())
                 {
                     current = (Nullable.GetUnderlyingType(current) ?? current).GetEnumUnderlyingType();
-                    Tuple<DbType, NpgsqlDbType>c = typemap[current.MakeArrayType()];
-                    Enum[] en = Value.Cast<Ttype, Enum>();
+                    Tuple<DbType, NpgsqlDbType> mapping = typemap[current.MakeArrayType()];
+                    Enum[] enumArray = Value.Cast<Ttype, Enum>();
                     switch (current.FullName)
                     {
                         case "System.Int64":
                             return new Parameter
                             {
-                                PGParameter = new NpgsqlParameter(Name, Array.ConvertAll(en, value => value == null ? null : (long?)Convert.ToInt64(value)))
+                                PGParameter = new NpgsqlParameter(Name, Array.ConvertAll(enumArray, value => value == null ? null : (long?)Convert.ToInt64(value)))
                                 {
-                                    DbType = c.Item1,
-                                    NpgsqlDbType = c.Item2
+                                    DbType = mapping.Item1,
+                                    NpgsqlDbType = mapping.Item2
                                 },
                                 Sign = sign
                             };
                         case "System.Int32":
                             return new Parameter
                             {
-                                PGParameter = new NpgsqlParameter(Name, Array.ConvertAll(en, value => value == null ? null : (int?)Convert.ToInt32(value)))
+                                PGParameter = new NpgsqlParameter(Name, Array.ConvertAll(enumArray, value => value == null ? null : (int?)Convert.ToInt32(value)))
                                 {
-                                    DbType = c.Item1,
-                                    NpgsqlDbType = c.Item2
+                                    DbType = mapping.Item1,
+                                    NpgsqlDbType = mapping.Item2
                                 },
                                 Sign = sign
                             };
                         case "System.Int16":
                             return new Parameter
                             {
-                                PGParameter = new NpgsqlParameter(Name, Array.ConvertAll(en, value => value == null ? null : (short?)Convert.ToInt16(value)))
+                                PGParameter = new NpgsqlParameter(Name, Array.ConvertAll(enumArray, value => value == null ? null : (short?)Convert.ToInt16(value)))
                                 {
-                                    DbType = c.Item1,
-                                    NpgsqlDbType = c.Item2
+                                    DbType = mapping.Item1,
+                                    NpgsqlDbType = mapping.Item2
                                 },
                                 Sign = sign
                             };
