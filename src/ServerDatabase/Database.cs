@@ -16,7 +16,7 @@ namespace ServerDatabase
         internal string DB;
         internal string Uname;
         internal string PW;
-        internal string ConectionString => $"SSL Mode=Prefer;Persist Security Info=True;Password={PW};Username={Uname};CommandTimeout={CMD};Database={DB};Host={IP}{CName}";
+        internal string ConectionString => $"SSL Mode=Prefer;Persist Security Info=True;Password={PW};Username={Uname};CommandTimeout={CommandTimeout};Database={DB};Host={IP}{CName}";
         /// <summary>
         /// List of all keapt tables
         /// </summary>
@@ -24,7 +24,7 @@ namespace ServerDatabase
         /// <summary>
         /// If changed might break database changes, use only for testing
         /// </summary>
-        internal int CMD { get; set; } = 20;
+        internal int CommandTimeout { get; set; } = 20;
         internal string CName = "";
         /// <summary>
         /// Defines the connection to a database
@@ -63,7 +63,7 @@ namespace ServerDatabase
                 CName = "";
             }
             VersionsTable = new(this);
-            CMD = CommandTimeout;
+            this.CommandTimeout = CommandTimeout;
         }
         /// <summary>
         /// Registeres any added tables

@@ -78,14 +78,14 @@ namespace ServerDatabase
                 string TypeStr = row.Field<string>("DATA_TYPE");
 
                 //This checks if the column was even needed in the first place. If not, this makes it so we can remove it.
-                IEnumerable<ITableColumn> NaughtyColumn = Colums_.Where(s => s.Name == ColumnName);
+                IEnumerable<ITableColumn> MatchingColumns = Colums_.Where(s => s.Name == ColumnName);
                 
-                if (NaughtyColumn.Any()) //Checks if the row is needed (Colum_)
+                if (MatchingColumns.Any()) //Checks if the row is needed (Colum_)
                 {
-                    NeededColumns.Remove(NaughtyColumn.First()); //Since it is needed we can remove it from the list
+                    NeededColumns.Remove(MatchingColumns.First()); //Since it is needed we can remove it from the list
                    
-                    if (NaughtyColumn.First().GetDatabaseTypeStr() == TypeStr)
-                        UpdatedColumns_.Remove(NaughtyColumn.First());
+                    if (MatchingColumns.First().GetDatabaseTypeStr() == TypeStr)
+                        UpdatedColumns_.Remove(MatchingColumns.First());
                     //Now that we KNOW it is a column we remove it 
                     //This HAS to be be here because if we remove it from the needed columns, it passes down the needed columns list
                 }
